@@ -13,44 +13,6 @@ using Microsoft.Win32;
 
 namespace ZentaTo
 {
-    public class AppCatalogItem
-    {
-        public string Id = "";
-        public string Name = "";
-        public string Category = "";
-        public string Description = "";
-        public bool DefaultOfficePack;
-        public string DirectUrl = "";
-        public string FileName = "";
-        public string SilentArgs = "";
-        public string WingetId = "";
-        public string WingetSource = "";
-        public string[] DetectKeywords = new string[0];
-        public string[] AppxPrefixes = new string[0];
-        public bool IsZipPortable;
-        public string ZipExeName = "";
-        public string BrandMatch = "";
-        public string PortalUrl = "";
-    }
-
-    public class AppQueueProgress
-    {
-        public bool Running = false;
-        public bool DownloadOnly = false;
-        public bool CancelRequested = false;
-        public int TotalCount = 0;
-        public int CompletedCount = 0;
-        public string CurrentAppId = "";
-        public string CurrentAppName = "";
-        public string Phase = "";
-        public int CurrentPct = 0;
-        public double DownloadedMb = 0;
-        public double TotalMb = 0;
-        public double SpeedMBs = 0;
-        public Dictionary<string, string> ItemStates = new Dictionary<string, string>();
-        public List<string> Logs = new List<string>();
-    }
-
     public class AppInstallerService : IDisposable
     {
         private readonly object _lock = new object();

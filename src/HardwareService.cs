@@ -2087,8 +2087,10 @@ namespace ZentaTo
         public static void GetPhysRamUsage(out ulong total, out ulong avail)
         {
             MEMORYSTATUSEX mem = new MEMORYSTATUSEX();
-            // If the call fails, fixed values of 8 GB total and 4 GB available are returned.
-            if (GlobalMemoryStatusEx(mem))
+            // If the call fails or throws, fixed values of 8 GB total and 4 GB available are returned.
+            bool ok = false;
+            try { ok = GlobalMemoryStatusEx(mem); } catch { }
+            if (ok)
             {
                 total = mem.ullTotalPhys;
                 avail = mem.ullAvailPhys;

@@ -1,0 +1,1 @@
+namespace ZentaTo { public static class JsonLite { public static string Serialize(object o){return "";} public static System.Collections.Generic.Dictionary<string,string> ParseFlatObject(string s){return new System.Collections.Generic.Dictionary<string,string>();} } }
