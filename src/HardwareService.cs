@@ -1035,15 +1035,15 @@ namespace ZentaTo
                                 else
                                 {
                                     // Only the low 32 bits count (16 bits for ID 188). Reallocated
-                                    // 1–50 warns and above 50 is bad; pending (196) warns on any
-                                    // count; uncorrectable (197) 1–10 warns and above 10 is bad;
+                                    // 1–50 warns and above 50 is bad; pending (197) warns on any
+                                    // count; uncorrectable (187) 1–10 warns and above 10 is bad;
                                     // offline uncorrectable (198) is bad on any count; CRC (199)
                                     // warns from 15; timeouts warn above 20. Any other attribute
                                     // is bad when its normalized value is at or below a nonzero
                                     // threshold, such as current 5 with threshold 10.
                                     if (attr.Attribute.ID == 5) { reallocated = rawULong & 0xFFFFFFFF; if (reallocated > 0) status = reallocated > 50 ? "bad" : "warn"; }
-                                    else if (attr.Attribute.ID == 196) { pending = rawULong & 0xFFFFFFFF; if (pending > 0) status = "warn"; }
-                                    else if (attr.Attribute.ID == 197) { uncorrectables = rawULong & 0xFFFFFFFF; if (uncorrectables > 0) status = uncorrectables > 10 ? "bad" : "warn"; }
+                                    else if (attr.Attribute.ID == 197) { pending = rawULong & 0xFFFFFFFF; if (pending > 0) status = "warn"; }
+                                    else if (attr.Attribute.ID == 187) { uncorrectables = rawULong & 0xFFFFFFFF; if (uncorrectables > 0) status = uncorrectables > 10 ? "bad" : "warn"; }
                                     else if (attr.Attribute.ID == 198) { offlineUncorr = rawULong & 0xFFFFFFFF; if (offlineUncorr > 0) status = "bad"; }
                                     else if (attr.Attribute.ID == 199) { crcErrs = rawULong & 0xFFFFFFFF; if (crcErrs >= 15) status = "warn"; }
                                     else if (attr.Attribute.ID == 188) { cmdTimeouts = rawULong & 0xFFFF; if (cmdTimeouts > 20) status = "warn"; }
