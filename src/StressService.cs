@@ -3,8 +3,9 @@
  * share of free memory and writes then verifies bit patterns pass after pass) and "gpu" (FurMark
  * at a chosen resolution, or a WebGL load drawn by the page when no FurMark is found). Each job
  * has one StressJobState. A monitor thread per running job samples the HardwareService readings
- * once a second and ends the job at its duration, at its temperature limit or on request; the end
- * leaves a summary in LastResult and the samples as a CSV file in stress_logs beside the exe.
+ * once a second and ends the job at its duration, at its temperature limit, when FurMark exits
+ * early or on request; the end leaves a summary in LastResult and the samples as a CSV file in
+ * stress_logs beside the exe (LastCsvPath is empty when that write fails).
  * GetAllState copies every job into plain dictionaries under one lock.
  */
 using System;
@@ -92,7 +93,6 @@ namespace ZentaTo
         {
             StressJobState st;
             JobRun run = new JobRun();
-            long ramMb = 0;
             lock (_lock)
             {
                 if (id == null || !_jobs.TryGetValue(id, out st)) { return Answer(false, "Không có bài kiểm tra \"" + id + "\"."); }
@@ -105,7 +105,6 @@ namespace ZentaTo
                 if (options.TryGetValue("tempLimit", out v) && int.TryParse(v, out n)) { st.TempLimit = n; }
                 if (options.TryGetValue("preset", out v) && !string.IsNullOrEmpty(v)) { st.Preset = v; }
                 if (options.TryGetValue("furmarkPath", out v) && v != null) { st.CustomFurMarkPath = v; }
-                if (options.TryGetValue("ramMb", out v) && int.TryParse(v, out n)) { ramMb = n; }
 
                 st.Running = true;
                 st.StartedAt = DateTime.Now;
@@ -137,17 +136,13 @@ namespace ZentaTo
             }
             else if (id == "ram")
             {
-                if (ramMb <= 0)
-                {
-                    // Intensity 1: 25%, 2: 50%, 3 and above: 70% of available memory, always
-                    // leaving at least 1 GB of it free.
-                    ulong total, avail;
-                    HardwareService.GetPhysRamUsage(out total, out avail);
-                    double share = st.Intensity <= 1 ? 0.25 : (st.Intensity == 2 ? 0.5 : 0.7);
-                    long availMb = (long)(avail / 1048576);
-                    ramMb = Math.Max(64, Math.Min((long)(availMb * share), availMb - 1024));
-                }
-                long mb = ramMb;
+                // Intensity 1: 25%, 2: 50%, 3 and above: 70% of available memory, always
+                // leaving at least 1 GB of it free.
+                ulong total, avail;
+                HardwareService.GetPhysRamUsage(out total, out avail);
+                double share = st.Intensity <= 1 ? 0.25 : (st.Intensity == 2 ? 0.5 : 0.7);
+                long availMb = (long)(avail / 1048576);
+                long mb = Math.Max(64, Math.Min((long)(availMb * share), availMb - 1024));
                 run.Workers.Add(new Thread(() => RamWorker(st, run, mb)) { IsBackground = true, Name = "ZentaTo_StressRam" });
             }
             else
@@ -229,6 +224,7 @@ namespace ZentaTo
                 }
                 if (s.Temp >= st.TempLimit) { reason = "Quá nhiệt (≥ " + st.TempLimit + "°C)"; }
                 else if (sec >= st.DurationSec) { reason = "Hoàn tất " + st.DurationSec + " giây"; }
+                else if (run.FurMark != null && run.FurMark.HasExited) { reason = "FurMark đã đóng trước khi hết giờ"; }
             }
             FinishJob(st, run, reason);
         }
@@ -286,7 +282,7 @@ namespace ZentaTo
             lock (_lock)
             {
                 st.LastResult = result;
-                if (csvPath != "") { st.LastCsvPath = csvPath; }
+                st.LastCsvPath = csvPath;
                 st.Running = false;
                 _runs.Remove(st.Kind);
             }
@@ -398,20 +394,16 @@ namespace ZentaTo
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FurMark");
         }
 
-        /// <summary>The first FurMark found in its usual install folders or the portable folder, or "".</summary>
+        /// <summary>
+        /// FurMark 2 (the command-line furmark.exe that takes the switches StartJob passes) from its
+        /// install folder or the portable folder, or "". FurMark 1 takes other switches and is not looked for.
+        /// </summary>
         private static string DetectFurMark()
         {
             try
             {
-                string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                string pf86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-                string[] known = {
-                    Path.Combine(pf, "Geeks3D", "FurMark2_x64", "furmark.exe"),
-                    Path.Combine(pf, "Geeks3D", "FurMark", "FurMark.exe"),
-                    Path.Combine(pf86, "Geeks3D", "Benchmarks", "FurMark", "FurMark.exe"),
-                    Path.Combine(pf86, "Geeks3D", "FurMark", "FurMark.exe")
-                };
-                foreach (string p in known) { if (File.Exists(p)) { return p; } }
+                string installed = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Geeks3D", "FurMark2_x64", "furmark.exe");
+                if (File.Exists(installed)) { return installed; }
             }
             catch { }
             return FindPortableFurMark();

@@ -51,19 +51,21 @@ namespace ZentaTo.Tests
         }
 
         [Fact]
-        public void ShortRamJobCompletesPassesWithoutBitErrors()
+        public void ShortRamJobAllocatesAndVerifiesWithoutBitErrors()
         {
-            Assert.True(Ok(_host.Post("/api/stress/start/ram", "{\"duration\":\"2\",\"ramMb\":\"16\"}")));
-            Dictionary<string, object> job = WaitForEnd("ram", 10000);
+            Assert.True(Ok(_host.Post("/api/stress/start/ram", "{\"duration\":\"10\",\"intensity\":\"1\",\"tempLimit\":\"95\"}")));
+            DateTime until = DateTime.UtcNow.AddSeconds(15);
+            while ((double)Job("ram")["ramScannedGb"] == 0 && DateTime.UtcNow < until) { Thread.Sleep(100); }
+            Dictionary<string, object> early = Job("ram");
+            Assert.True((bool)early["running"]);
+            Assert.True((double)early["ramAllocatedMb"] > 0);
+            Assert.True((double)early["ramScannedGb"] > 0);
 
-            Assert.False((bool)job["running"]);
-            Assert.Equal(16.0, job["ramAllocatedMb"]);
+            Dictionary<string, object> job = WaitForEnd("ram", 30000);
             Dictionary<string, object> result = (Dictionary<string, object>)job["lastResult"];
             Assert.StartsWith("Hoàn tất", (string)result["reason"]);
-            Assert.True((int)result["ramPasses"] >= 1);
-            Assert.True((double)result["ramScannedGb"] > 0);
+            Assert.True((double)result["ramScannedGb"] > (double)early["ramScannedGb"]);
             Assert.Equal(0L, result["ramBitErrors"]);
-            Assert.Equal(3, File.ReadAllLines((string)job["lastCsvPath"]).Length);
         }
 
         [Fact]
@@ -92,6 +94,23 @@ namespace ZentaTo.Tests
             Assert.False((bool)job["running"]);
             Assert.Equal(1, job["elapsedSec"]);
             Assert.StartsWith("Hoàn tất", (string)((Dictionary<string, object>)job["lastResult"])["reason"]);
+        }
+
+        [Fact]
+        public void GpuJobEndsWhenFurMarkExitsEarly()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "zt_furmark_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string exe = Path.Combine(dir, "furmark");
+            File.WriteAllText(exe, "#!/bin/sh\nexit 0\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + exe).WaitForExit();
+
+            string answer = _host.Post("/api/stress/start/gpu", "{\"duration\":\"30\",\"furmarkPath\":\"" + exe + "\"}");
+            Assert.Contains("Đã chạy FurMark", answer);
+            Dictionary<string, object> job = WaitForEnd("gpu", 8000);
+            Assert.False((bool)job["running"]);
+            Assert.Equal("FurMark đã đóng trước khi hết giờ", ((Dictionary<string, object>)job["lastResult"])["reason"]);
+            Directory.Delete(dir, true);
         }
 
         [Fact]
