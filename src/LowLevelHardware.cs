@@ -83,9 +83,9 @@ namespace ZentaTo
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string DeviceKey;
         }
 
-        /// <summary>The display variant of DEVMODEW (220 bytes); dmSize must hold the struct size before a call.</summary>
+        /// <summary>The display variant of DEVMODEW (220 bytes); dmSize must hold the struct size before a call. ToolsService uses it too.</summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct DEVMODE
+        internal struct DEVMODE
         {
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string dmDeviceName;
             public short dmSpecVersion, dmDriverVersion, dmSize, dmDriverExtra;
@@ -104,7 +104,7 @@ namespace ZentaTo
         private static extern bool EnumDisplayDevices(string lpDevice, uint iDevNum, ref DISPLAY_DEVICE lpDisplayDevice, uint dwFlags);
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern bool EnumDisplaySettings(string deviceName, int modeNum, ref DEVMODE devMode);
+        internal static extern bool EnumDisplaySettings(string deviceName, int modeNum, ref DEVMODE devMode);
 
         [DllImport("user32.dll")]
         private static extern int GetSystemMetrics(int index);
@@ -298,12 +298,14 @@ namespace ZentaTo
 
         /// <summary>
         /// The channel letter named in the locator or bank ("ChannelA-DIMM0", "P0 CHANNEL B",
-        /// "DIMM_A1"), otherwise the bank label (or locator) itself, e.g. "BANK 0" and "BANK 1".
+        /// "DIMM_A1"), after the controller number where one is named ("Controller1-ChannelA-DIMM0"
+        /// gives "1A"), otherwise the bank label (or locator) itself, e.g. "BANK 0" and "BANK 1".
         /// </summary>
         private static string ChannelKey(RamSlotDetail s)
         {
             var m = Regex.Match(s.Locator + " " + s.Bank, @"channel\s*([a-h])\b|\bdimm[\s_-]?([a-h])\d", RegexOptions.IgnoreCase);
-            if (m.Success) return (m.Groups[1].Value + m.Groups[2].Value).ToUpperInvariant();
+            var controller = Regex.Match(s.Locator + " " + s.Bank, @"controller\s*(\d+)", RegexOptions.IgnoreCase);
+            if (m.Success) return (controller.Groups[1].Value + m.Groups[1].Value + m.Groups[2].Value).ToUpperInvariant();
             return (s.Bank != "" ? s.Bank : s.Locator).ToUpperInvariant();
         }
 
@@ -325,10 +327,11 @@ namespace ZentaTo
                 int chem = (int)ToULong(o["Chemistry"]);
                 bat.Chemistry = new[] { "", "Khác", "Không rõ", "Chì-axit", "NiCd", "NiMH", "Li-ion", "Kẽm-khí", "Li-Polymer" }.ElementAtOrDefault(chem);
                 // BatteryStatus: 1 discharging, 2 on AC, 3 full, 4/5 low/critical, 6–9 charging.
+                // Over several batteries: any charging, any discharging, any on line power.
                 int st = (int)ToULong(o["BatteryStatus"]);
-                bat.IsCharging = st >= 6 && st <= 9;
-                bat.IsDischarging = st == 1 || st == 4 || st == 5;
-                bat.AcOnline = st == 2 || st == 3 || bat.IsCharging;
+                bat.IsCharging |= st >= 6 && st <= 9;
+                bat.IsDischarging |= st == 1 || st == 4 || st == 5;
+                bat.AcOnline |= st == 2 || st == 3 || bat.IsCharging;
                 bat.ChargePct = ToULong(o["EstimatedChargeRemaining"]);
                 bat.DesignCapacityMwh = (long)ToULong(o["DesignCapacity"]);
                 bat.FullChargeCapacityMwh = (long)ToULong(o["FullChargeCapacity"]);
@@ -337,6 +340,7 @@ namespace ZentaTo
 
             long design = 0, full = 0, remain = 0, rateMw = 0, mv = 0;
             int cycles = 0;
+            bool statusSeen = false, charging = false, discharging = false, online = false;
             ForEachWmi(@"root\WMI", "SELECT DesignedCapacity, ManufactureName, DeviceName, SerialNumber, Chemistry FROM BatteryStaticData", o =>
             {
                 design += (long)ToULong(o["DesignedCapacity"]);
@@ -352,12 +356,15 @@ namespace ZentaTo
             {
                 remain += (long)ToULong(o["RemainingCapacity"]);
                 mv = Math.Max(mv, (long)ToULong(o["Voltage"]));
-                bat.IsCharging = Convert.ToBoolean(o["Charging"]);
-                bat.IsDischarging = Convert.ToBoolean(o["Discharging"]);
-                bat.AcOnline = Convert.ToBoolean(o["PowerOnline"]);
+                bool thisDischarging = Convert.ToBoolean(o["Discharging"]);
+                statusSeen = true;
+                charging |= Convert.ToBoolean(o["Charging"]);
+                discharging |= thisDischarging;
+                online |= Convert.ToBoolean(o["PowerOnline"]);
                 // Rates are signed mW; an unknown rate is 0x80000000, which ToULong turns into 0.
-                rateMw += (long)ToULong(bat.IsDischarging ? o["DischargeRate"] : o["ChargeRate"]);
+                rateMw += (long)ToULong(thisDischarging ? o["DischargeRate"] : o["ChargeRate"]);
             });
+            if (statusSeen) { bat.IsCharging = charging; bat.IsDischarging = discharging; bat.AcOnline = online; }
             ForEachWmi(@"root\WMI", "SELECT CycleCount FROM BatteryCycleCount", o => cycles += (int)ToULong(o["CycleCount"]));
 
             if (design > 0) bat.DesignCapacityMwh = design;

@@ -24,49 +24,8 @@ namespace ZentaTo
         private const int DM_PELSHEIGHT = 0x100000;
         private const int DM_DISPLAYFREQUENCY = 0x400000;
 
-        /// <summary>
-        /// The display variant of DEVMODEW (220 bytes); dmSize must hold the struct size before a call.
-        /// </summary>
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct DEVMODE
-        {
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string dmDeviceName;
-            public short dmSpecVersion;
-            public short dmDriverVersion;
-            public short dmSize;
-            public short dmDriverExtra;
-            public int dmFields;
-            public int dmPositionX;
-            public int dmPositionY;
-            public int dmDisplayOrientation;
-            public int dmDisplayFixedOutput;
-            public short dmColor;
-            public short dmDuplex;
-            public short dmYResolution;
-            public short dmTTOption;
-            public short dmCollate;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string dmFormName;
-            public short dmLogPixels;
-            public int dmBitsPerPel;
-            public int dmPelsWidth;
-            public int dmPelsHeight;
-            public int dmDisplayFlags;
-            public int dmDisplayFrequency;
-            public int dmICMMethod;
-            public int dmICMIntent;
-            public int dmMediaType;
-            public int dmDitherType;
-            public int dmReserved1;
-            public int dmReserved2;
-            public int dmPanningWidth;
-            public int dmPanningHeight;
-        }
-
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern bool EnumDisplaySettings(string lpszDeviceName, int iModeNum, ref DEVMODE lpDevMode);
-
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern int ChangeDisplaySettingsEx(string lpszDeviceName, ref DEVMODE lpDevMode, IntPtr hwnd, int dwflags, IntPtr lParam);
+        private static extern int ChangeDisplaySettingsEx(string lpszDeviceName, ref LowLevelHardware.DEVMODE lpDevMode, IntPtr hwnd, int dwflags, IntPtr lParam);
 
         public ToolsService(HardwareService hw, StressService stress)
         {
@@ -142,9 +101,9 @@ namespace ZentaTo
 
             try
             {
-                var dm = new DEVMODE();
-                dm.dmSize = (short)Marshal.SizeOf(typeof(DEVMODE));
-                if (!EnumDisplaySettings(device, ENUM_CURRENT_SETTINGS, ref dm))
+                var dm = new LowLevelHardware.DEVMODE();
+                dm.dmSize = (short)Marshal.SizeOf(typeof(LowLevelHardware.DEVMODE));
+                if (!LowLevelHardware.EnumDisplaySettings(device, ENUM_CURRENT_SETTINGS, ref dm))
                 {
                     return Result(false, "Không tìm thấy màn hình " + device);
                 }

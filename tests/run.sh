@@ -5,4 +5,4 @@ cd "$(dirname "$0")/.."
 dotnet build tests/ZentaTo.Tests/ZentaTo.Tests.csproj -nologo -v q
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472" -name xunit.console.exe | head -n 1)
 cd tests/ZentaTo.Tests/bin/Debug/net48
-MONO_IOMAP=all timeout 1800 xvfb-run -a mono "$runner" ZentaTo.Tests.dll -noshadow
+timeout 1800 xvfb-run -a mono "$runner" ZentaTo.Tests.dll -noshadow

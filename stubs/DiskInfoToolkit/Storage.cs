@@ -11,9 +11,9 @@ using System.IO;
 
 namespace DiskInfoToolkit
 {
-    public enum BusType { Unknown, Scsi, Atapi, Ata, Ieee1394, Ssa, Fibre, Usb, Raid, iScsi, Sas, Sata, Sd, Mmc, Virtual, FileBackedVirtual, Spaces, Nvme, Scm, Ufs }
+    public enum BusType { Unknown, Usb, Sata, Virtual, Nvme }
 
-    public enum TransferMode { Unknown, Pata, Sata150, Sata300, Sata600 }
+    public enum TransferMode { Unknown, Sata300, Sata600 }
 
     public class ATAInfo
     {
@@ -23,7 +23,6 @@ namespace DiskInfoToolkit
     public class Partition
     {
         public char? DriveLetter { get; set; }
-        public ulong Size { get; set; }
     }
 
     public class SmartAttributeInfo

@@ -8,9 +8,9 @@ using System.Collections.Generic;
 
 namespace LibreHardwareMonitor.Hardware
 {
-    public enum HardwareType { Motherboard, SuperIO, Cpu, Memory, GpuNvidia, GpuAmd, GpuIntel, Storage, Network, Cooler, EmbeddedController, Psu, Battery }
+    public enum HardwareType { Motherboard, Cpu, GpuNvidia, GpuAmd, GpuIntel, Storage }
 
-    public enum SensorType { Voltage, Current, Power, Clock, Temperature, Load, Frequency, Fan, Flow, Control, Level, Factor, Data, SmallData, Throughput, TimeSpan, Energy, Noise }
+    public enum SensorType { Voltage, Power, Clock, Temperature, Load, Fan, SmallData }
 
     public interface ISensor
     {
