@@ -303,9 +303,9 @@ namespace ZentaTo
         /// </summary>
         private static string ChannelKey(RamSlotDetail s)
         {
-            var m = Regex.Match(s.Locator + " " + s.Bank, @"channel\s*([a-h])\b|\bdimm[\s_-]?([a-h])\d", RegexOptions.IgnoreCase);
-            var controller = Regex.Match(s.Locator + " " + s.Bank, @"controller\s*(\d+)", RegexOptions.IgnoreCase);
-            if (m.Success) return (controller.Groups[1].Value + m.Groups[1].Value + m.Groups[2].Value).ToUpperInvariant();
+            string text = s.Locator + " " + s.Bank;
+            var m = Regex.Match(text, @"channel\s*([a-h])\b|\bdimm[\s_-]?([a-h])\d", RegexOptions.IgnoreCase);
+            if (m.Success) return (Regex.Match(text, @"controller\s*(\d+)", RegexOptions.IgnoreCase).Groups[1].Value + m.Groups[1].Value + m.Groups[2].Value).ToUpperInvariant();
             return (s.Bank != "" ? s.Bank : s.Locator).ToUpperInvariant();
         }
 
