@@ -823,7 +823,10 @@ namespace ZentaTo
                         foreach (ZipArchiveEntry entry in archive.Entries)
                         {
                             if (string.IsNullOrEmpty(entry.Name)) continue;
-                            string targetEntryPath = Path.Combine(extractDir, entry.FullName);
+                            // An entry whose stored path climbs out of the folder stops the extraction.
+                            string targetEntryPath = Path.GetFullPath(Path.Combine(extractDir, entry.FullName));
+                            if (!targetEntryPath.StartsWith(Path.GetFullPath(extractDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                                throw new IOException("Tệp nén chứa đường dẫn ra ngoài thư mục giải nén: " + entry.FullName);
                             string? dirName = Path.GetDirectoryName(targetEntryPath);
                             if (!string.IsNullOrEmpty(dirName)) Directory.CreateDirectory(dirName);
                             entry.ExtractToFile(targetEntryPath, true);

@@ -160,6 +160,9 @@ namespace ZentaTo
         [DllImport("kernel32.dll")]
         private static extern ulong GetTickCount64();
 
+        [DllImport("kernel32.dll")]
+        private static extern bool GetFirmwareType(out int firmwareType);
+
         /// <summary>
         /// Fills the MEMORYSTATUSEX instance. dwLength must hold the struct size before the call,
         /// and the field initializer provides it.
@@ -241,6 +244,8 @@ namespace ZentaTo
                 _initStep = 4; _initPct = 100;
                 _isReady = true;
                 _pollTimer = new System.Threading.Timer(PollRealtime, null, 1000, 1000);
+                // Dispose may have run while init was still going; the timer then stops at once.
+                if (_disposed) _pollTimer.Dispose();
             }
             catch
             {
@@ -530,7 +535,7 @@ namespace ZentaTo
         {
             lock (_lock)
             {
-                try { if (_computer != null) _computer.Close(); }
+                try { if (_computer != null) lock (_computer) _computer.Close(); }
                 catch { }
                 _computer = null;
                 InitLibreHardwareMonitor();
@@ -678,11 +683,12 @@ namespace ZentaTo
             // Gom chi tiết luồng ảo
             var threadMeta = new List<Dictionary<string, object>>();
             // One entry per logical processor with the label and efficiency flag from topology;
-            // indexes past the arrays get a T-prefixed label and false.
+            // indexes past the arrays, or all of them before topology has run, get a T-prefixed
+            // label and false.
             for (int i = 0; i < _logicalCount; i++)
             {
-                string tLabel = i < _threadLabels.Length ? _threadLabels[i] : "T" + i;
-                bool tIsE = (i < _isEfficiencyThread.Length) && _isEfficiencyThread[i];
+                string tLabel = _threadLabels != null && i < _threadLabels.Length ? _threadLabels[i] : "T" + i;
+                bool tIsE = _isEfficiencyThread != null && (i < _isEfficiencyThread.Length) && _isEfficiencyThread[i];
                 threadMeta.Add(new Dictionary<string, object> { { "idx", i }, { "label", tLabel }, { "isE", tIsE } });
             }
 
@@ -881,7 +887,7 @@ namespace ZentaTo
                 {
                     // Cleared only when drives were found, so a failed read keeps the previous
                     // temperatures for the poll fallback.
-                    _diskTemps.Clear();
+                    lock (_diskTemps) _diskTemps.Clear();
                     int idx = 0;
                     foreach (Storage st in list)
                     {
@@ -1067,7 +1073,7 @@ namespace ZentaTo
                             }
                         }
                         // A 0 is stored too, so the list keeps one entry per drive in order.
-                        _diskTemps.Add(temp);
+                        lock (_diskTemps) _diskTemps.Add(temp);
 
                         // Điểm sức khỏe: SSD có giá trị Life thì trừ theo lỗi, còn lại tính từ các thuộc tính lỗi
                         if (st.Smart != null && st.Smart.Life.HasValue && ssd)
@@ -1714,10 +1720,13 @@ namespace ZentaTo
                 List<double> diskTemps = new List<double>();
                 double diskTemp = 0;
 
-                if (_computer != null)
+                // The walk holds the Computer it started with, locked, so a re-open or an overlapping
+                // poll neither empties nor updates its hardware meanwhile.
+                Computer comp = _computer;
+                if (comp != null) lock (comp)
                 {
                     // A device whose Update throws is skipped for this poll only.
-                    foreach (IHardware hw in _computer.Hardware)
+                    foreach (IHardware hw in comp.Hardware)
                     {
                         try { hw.Update(); } catch { continue; }
                         if (hw.HardwareType == HardwareType.Cpu)
@@ -1953,11 +1962,13 @@ namespace ZentaTo
 
                 // When no live sensor gave a disk temperature, the highest SMART temperature from
                 // the last spec build is used.
+                double smartDiskTemp;
+                lock (_diskTemps) smartDiskTemp = _diskTemps.Count > 0 ? _diskTemps.Max() : 0;
                 var live = new Dictionary<string, object> {
                     { "cpuLoad", CurrentCpuLoad }, { "cpuTemp", CurrentCpuTemp }, { "hasCpuTemp", hasRealTemp }, { "cpuClock", CurrentCpuClockGhz }, { "cpuPower", CurrentCpuPowerW }, { "estCpuPower", estimatedCpuPower },
                     { "ramUsed", CurrentRamUsedGb }, { "ramTotal", TotalRamGb },
                     { "gpuLoad", CurrentGpuLoad }, { "gpuTemp", CurrentGpuTemp }, { "gpuHotSpot", Math.Round(gpuHotSpot, 1) }, { "gpuClock", CurrentGpuClockMhz }, { "gpuMemClock", Math.Round(gpuMemClk, 0) }, { "gpuPower", CurrentGpuPowerW }, { "vramUsed", vramUsed },
-                    { "fan1", Math.Round(fan1, 0) }, { "fan2", Math.Round(fan2, 0) }, { "diskTemp", diskTemp > 0 ? diskTemp : (_diskTemps.Count > 0 ? _diskTemps.Max() : 0) }, { "diskTemps", diskTemps },
+                    { "fan1", Math.Round(fan1, 0) }, { "fan2", Math.Round(fan2, 0) }, { "diskTemp", diskTemp > 0 ? diskTemp : smartDiskTemp }, { "diskTemps", diskTemps },
                     { "batW", batP }, { "v12", v12 }, { "v5", v5 }, { "v33", v33 }, { "vcore", vcore }, { "gpuVolt", gpuVolt }, { "hasPsuVoltages", hasPsuVoltages }, { "estFullLoadW", estFullLoadW }, { "psuRecW", psuRecW },
                     { "battery", BuildBatteryDict(batT) },
                     { "cores", coreClocks }, { "coreLoads", coreLoads }, { "uptime", uptimeStr }
@@ -2105,9 +2116,11 @@ namespace ZentaTo
         {
             try
             {
-                // The Secure Boot state key counts as UEFI. Without it, the Panther folder plus
-                // winload.efi count as UEFI, and any exception also returns true.
+                // The Secure Boot state key counts as UEFI. Without it, the firmware type Windows
+                // booted with decides (2 is UEFI); only where that call is missing or fails do the
+                // Panther folder plus winload.efi count as UEFI. Any other exception returns true.
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\SecureBoot\State")) { if (key != null) return true; }
+                try { int firmwareType; if (GetFirmwareType(out firmwareType)) return firmwareType == 2; } catch { }
                 return Directory.Exists(@"C:\Windows\Panther") && File.Exists(@"C:\Windows\System32\winload.efi");
             }
             catch { return true; }

@@ -117,6 +117,14 @@ namespace ZentaTo
         {
             try
             {
+                // Only the reading routes answer a GET; every other route runs on POST alone, which a
+                // browser sends with its Origin, so another site cannot set it off with a plain link.
+                bool readOnly = path == "/api/specs" || path == "/api/live" || path == "/api/stress/state" || path == "/api/apps/catalog" ||
+                                path == "/api/apps/progress" || path == "/api/tools/state" || path.StartsWith("/api/hwtest/");
+                if (method != "POST" && !readOnly)
+                {
+                    return new Dictionary<string, object> { { "ok", false }, { "message", "Yêu cầu phải gửi bằng POST." } };
+                }
                 if (path == "/api/specs")
                 {
                     bool refresh = query.IndexOf("refresh=1", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -247,8 +255,8 @@ namespace ZentaTo
                 if (path.StartsWith("/api/shell/"))
                 {
                     string target = path.Substring("/api/shell/".Length).ToLowerInvariant();
-                    LaunchSystemApplet(target);
-                    return new Dictionary<string, object> { { "ok", true }, { "message", "Đã mở công cụ Windows." } };
+                    bool launched = LaunchSystemApplet(target);
+                    return new Dictionary<string, object> { { "ok", launched }, { "message", launched ? "Đã mở công cụ Windows." : "Không mở được công cụ Windows: " + target } };
                 }
                 return new Dictionary<string, object> { { "ok", false }, { "error", "Not found: " + path } };
             }
@@ -258,7 +266,7 @@ namespace ZentaTo
             }
         }
 
-        private static void LaunchSystemApplet(string target)
+        private static bool LaunchSystemApplet(string target)
         {
             try
             {
@@ -278,9 +286,11 @@ namespace ZentaTo
                     var psi = new ProcessStartInfo(exe) { UseShellExecute = true };
                     if (target == "relmon") { psi.Arguments = "/rel"; }
                     Process.Start(psi);
+                    return true;
                 }
             }
             catch { }
+            return false;
         }
 
         private bool IsOwnOrigin(string host, string origin)

@@ -187,7 +187,8 @@ namespace ZentaTo
                 {
                     // The runas verb makes Windows show the elevation prompt. If the user
                     // declines, Process.Start throws and the catch leaves this instance running.
-                    // Close is posted only after the elevated process has started.
+                    // Close is posted only after the elevated process has started, and as a forced
+                    // exit, so the close prompt cannot keep this instance beside the new one.
                     var psi = new ProcessStartInfo
                     {
                         FileName = Application.ExecutablePath,
@@ -195,7 +196,7 @@ namespace ZentaTo
                         UseShellExecute = true
                     };
                     Process.Start(psi);
-                    this.BeginInvoke(new Action(() => Close()));
+                    this.BeginInvoke(new Action(() => { _forceExit = true; Close(); }));
                 }
                 catch { }
             };

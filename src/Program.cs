@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -19,6 +20,9 @@ namespace ZentaTo
 
         [DllImport("user32.dll")]
         private static extern bool SetProcessDPIAware();
+
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
 
         [DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int attrValue, int attrSize);
@@ -88,16 +92,17 @@ namespace ZentaTo
                 string targetResName = IntPtr.Size == 8 ? "WebView2Loader_x64.dll" : "WebView2Loader_x86.dll";
                 string destLoaderPath = Path.Combine(_tempNativeDir, "WebView2Loader.dll");
 
-                if (!File.Exists(destLoaderPath))
+                // A file already there is kept only when it holds the embedded loader's bytes, so no
+                // other program's DLL joins the search path.
+                using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(targetResName))
                 {
-                    using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(targetResName))
+                    if (s != null)
                     {
-                        if (s != null)
+                        var loader = new MemoryStream();
+                        s.CopyTo(loader);
+                        if (!File.Exists(destLoaderPath) || !File.ReadAllBytes(destLoaderPath).SequenceEqual(loader.ToArray()))
                         {
-                            using (FileStream fs = File.Create(destLoaderPath))
-                            {
-                                s.CopyTo(fs);
-                            }
+                            File.WriteAllBytes(destLoaderPath, loader.ToArray());
                         }
                     }
                 }
@@ -203,7 +208,9 @@ namespace ZentaTo
                                     }
 
                                     string liveJson = wc.DownloadString(url + "api/live");
-                                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "src\\smoke_check.txt"), liveJson, Encoding.UTF8);
+                                    string smokePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "src\\smoke_check.txt");
+                                    Directory.CreateDirectory(Path.GetDirectoryName(smokePath));
+                                    File.WriteAllText(smokePath, liveJson, Encoding.UTF8);
                                 }
                                 return 0;
                             }
@@ -252,8 +259,15 @@ namespace ZentaTo
                         g.DrawLines(pen, pulsePath);
                     }
 
+                    // FromHandle does not own the handle, so the icon returned is a copy and the
+                    // handle is destroyed here.
                     IntPtr hIcon = bmp.GetHicon();
-                    return Icon.FromHandle(hIcon);
+                    using (Icon borrowed = Icon.FromHandle(hIcon))
+                    {
+                        Icon owned = (Icon)borrowed.Clone();
+                        try { DestroyIcon(hIcon); } catch { }
+                        return owned;
+                    }
                 }
             }
         }

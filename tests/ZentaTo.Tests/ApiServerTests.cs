@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -40,6 +41,20 @@ namespace ZentaTo.Tests
             }
         }
 
+        /// <summary>Starts the apps queue and returns its progress once it has stopped running.</summary>
+        private string RunAppsQueue(string body)
+        {
+            Assert.Contains("\"ok\":true", _h.Api.Post("/api/apps/start", body));
+            string p = "";
+            for (int i = 0; i < 100; i++)
+            {
+                p = _h.Api.Get("/api/apps/progress");
+                if (p.Contains("\"running\":false")) break;
+                Thread.Sleep(100);
+            }
+            return p;
+        }
+
         [Fact]
         public void RootServesTheEmbeddedPage()
         {
@@ -60,6 +75,26 @@ namespace ZentaTo.Tests
             Assert.Contains("403", RawRequest("Host: evil.example:" + port + "\r\n"));
             Assert.Contains("403", RawRequest("Host: 127.0.0.1:" + port + "\r\nOrigin: http://evil.example\r\n"));
             Assert.Contains("200", RawRequest("Host: localhost:" + port + "\r\nOrigin: http://127.0.0.1:" + port + "\r\n"));
+
+            // A plain GET, which another site can send without an Origin, runs no action.
+            Assert.Contains("\"ok\":false", _h.Api.Get("/api/copy"));
+            Assert.Contains("\"ok\":true", _h.Api.Post("/api/copy", "{}"));
+        }
+
+        [Fact]
+        public void PlantedNativeLoaderIsReplacedByTheEmbeddedOne()
+        {
+            string arch = IntPtr.Size == 8 ? "x64" : "x86";
+            string dir = Path.Combine(Path.GetTempPath(), "ZentaTo_Runtime_" + arch);
+            Directory.CreateDirectory(dir);
+            string dll = Path.Combine(dir, "WebView2Loader.dll");
+            File.WriteAllBytes(dll, new byte[] { 1, 2, 3 });
+
+            typeof(Program).GetMethod("PrepareNativeWebView2Loader", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+
+            var embedded = new MemoryStream();
+            using (Stream s = typeof(Program).Assembly.GetManifestResourceStream("WebView2Loader_" + arch + ".dll")) s.CopyTo(embedded);
+            Assert.Equal(embedded.ToArray(), File.ReadAllBytes(dll));
         }
 
         [Fact]
@@ -94,18 +129,41 @@ namespace ZentaTo.Tests
             File.WriteAllBytes(cached, new byte[200 * 1024]);
             try
             {
-                Assert.Contains("\"ok\":true", _h.Api.Post("/api/apps/start", "{\"ids\":\"chrome\",\"downloadOnly\":\"true\"}"));
-                string p = "";
-                for (int i = 0; i < 50; i++)
-                {
-                    p = _h.Api.Get("/api/apps/progress");
-                    if (p.Contains("\"running\":false")) break;
-                    Thread.Sleep(100);
-                }
+                string p = RunAppsQueue("{\"ids\":\"chrome\",\"downloadOnly\":\"true\"}");
                 Assert.Contains("\"chrome\":\"downloaded\"", p);
                 Assert.Contains("\"cached\":true", _h.Api.Get("/api/apps/catalog"));
             }
             finally { File.Delete(cached); }
+        }
+
+        [Fact]
+        public void CachedZipWithAnEntryOutsideItsFolderIsNotInstalled()
+        {
+            // The folder the installer extracts under: Program Files with admin rights, else the user's local data.
+            string apps = _h.Api.Hw.IsAdmin ? "C:\\Program Files\\ZentaToApps" : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZentaToApps");
+            string outside = Path.Combine(apps, "outside.txt");
+            string zip = Path.Combine(_h.Api.Apps.SaveDirectory, "GHelper.zip");
+            Directory.CreateDirectory(_h.Api.Apps.SaveDirectory);
+            byte[] exe = new byte[200 * 1024];
+            new Random(1).NextBytes(exe);
+            using (ZipArchive a = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                using (Stream s = a.CreateEntry("../outside.txt").Open()) s.WriteByte(1);
+                using (Stream s = a.CreateEntry("GHelper.exe").Open()) s.Write(exe, 0, exe.Length);
+            }
+            try
+            {
+                string p = RunAppsQueue("{\"ids\":\"ghelper\",\"downloadOnly\":\"false\"}");
+                Assert.False(File.Exists(outside));
+                Assert.Contains("\"ghelper\":\"error\"", p);
+            }
+            finally
+            {
+                File.Delete(zip);
+                File.Delete(outside);
+                if (Directory.Exists(Path.Combine(apps, "ghelper"))) Directory.Delete(Path.Combine(apps, "ghelper"), true);
+                if (Directory.Exists(apps) && Directory.GetFileSystemEntries(apps).Length == 0) Directory.Delete(apps);
+            }
         }
 
         [Fact]
