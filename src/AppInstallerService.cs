@@ -818,6 +818,7 @@ namespace ZentaTo
                 try
                 {
                     Directory.CreateDirectory(extractDir);
+                    string extractRoot = Path.GetFullPath(extractDir) + Path.DirectorySeparatorChar;
                     using (ZipArchive archive = ZipFile.OpenRead(filePath))
                     {
                         foreach (ZipArchiveEntry entry in archive.Entries)
@@ -825,7 +826,7 @@ namespace ZentaTo
                             if (string.IsNullOrEmpty(entry.Name)) continue;
                             // An entry whose stored path climbs out of the folder stops the extraction.
                             string targetEntryPath = Path.GetFullPath(Path.Combine(extractDir, entry.FullName));
-                            if (!targetEntryPath.StartsWith(Path.GetFullPath(extractDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                            if (!targetEntryPath.StartsWith(extractRoot, StringComparison.OrdinalIgnoreCase))
                                 throw new IOException("Tệp nén chứa đường dẫn ra ngoài thư mục giải nén: " + entry.FullName);
                             string? dirName = Path.GetDirectoryName(targetEntryPath);
                             if (!string.IsNullOrEmpty(dirName)) Directory.CreateDirectory(dirName);

@@ -98,11 +98,12 @@ namespace ZentaTo
                 {
                     if (s != null)
                     {
-                        var loader = new MemoryStream();
-                        s.CopyTo(loader);
-                        if (!File.Exists(destLoaderPath) || !File.ReadAllBytes(destLoaderPath).SequenceEqual(loader.ToArray()))
+                        var buffer = new MemoryStream();
+                        s.CopyTo(buffer);
+                        byte[] loader = buffer.ToArray();
+                        if (!File.Exists(destLoaderPath) || !File.ReadAllBytes(destLoaderPath).SequenceEqual(loader))
                         {
-                            File.WriteAllBytes(destLoaderPath, loader.ToArray());
+                            File.WriteAllBytes(destLoaderPath, loader);
                         }
                     }
                 }
