@@ -231,8 +231,7 @@ namespace ZentaTo
 
                 _initStep = 3; _initPct = 85;
                 // The wait is capped at 6 seconds. If the library has not finished by then, the
-                // first sample goes ahead with whatever the Computer reports, plus the counter and
-                // ACPI fallbacks.
+                // first sample goes ahead without its sensors, on the counter and ACPI fallbacks.
                 _initStatus = "Đang đồng bộ cảm biến nhiệt độ & xung nhịp realtime…";
                 // Tối đa chờ 6 giây cho cảm biến chính thức của LibreHardwareMonitor
                 hwTask.Wait(6000);
@@ -510,10 +509,11 @@ namespace ZentaTo
         {
             try
             {
-                // Enables the CPU, GPU, memory, motherboard, storage and battery groups. If Open
-                // throws, the error is swallowed and the field keeps the object created just
-                // before it.
-                _computer = new Computer()
+                // Enables the CPU, GPU, memory, motherboard, storage and battery groups. The field
+                // is set only when Open returns, so no poll walks the hardware while it is still
+                // being filled. If Open throws, the error is swallowed and the field still gets
+                // the object.
+                Computer computer = new Computer()
                 {
                     IsCpuEnabled = true,
                     IsGpuEnabled = true,
@@ -522,7 +522,8 @@ namespace ZentaTo
                     IsStorageEnabled = true,
                     IsBatteryEnabled = true
                 };
-                _computer.Open();
+                try { computer.Open(); }
+                finally { _computer = computer; }
             }
             catch { }
         }
