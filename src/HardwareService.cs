@@ -9,24 +9,18 @@
  * callers read both through the snapshot methods.
  */
 using System;
-using System.Drawing;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Management;
 using System.Security.Principal;
 using DiskInfoToolkit;
 using LibreHardwareMonitor.Hardware;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace ZentaTo
 {

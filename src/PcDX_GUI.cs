@@ -10,21 +10,12 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Security.Principal;
 using System.Management;
-using LibreHardwareMonitor.Hardware;
 using System.Runtime.InteropServices; 
 using Microsoft.Win32; 
 using Microsoft.Win32.SafeHandles;
 using System.IO; 
 using System.Diagnostics; 
-using System.Windows.Forms; 
-using System.Threading; 
-using System.Drawing.Drawing2D;
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Web.WebView2.Core;
-using WinFormsTimer = System.Windows.Forms.Timer;
 
 namespace ZentaTo
 {

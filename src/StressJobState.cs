@@ -4,15 +4,7 @@
  * checks.
  */
 using System;
-using System.Windows.Forms;
 using System.Collections.Generic;
-using System.Management;
-using System.Diagnostics.Eventing.Reader;
-using System.Security.Principal;
-using Microsoft.Win32;
-using System.ServiceProcess;
-using LibreHardwareMonitor.Hardware;
-using Microsoft.Web.WebView2.Core;
 
 namespace ZentaTo
 {

@@ -9,13 +9,9 @@
 using System;
 using System.IO;
 using System.Diagnostics;
-using System.Management;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Drawing;
 using System.Windows.Forms;
-using LibreHardwareMonitor.Hardware;
-using DiskInfoToolkit;
 
 namespace ZentaTo
 {
