@@ -259,8 +259,7 @@ namespace ZentaTo
                 case 5: perLaneGBs = 3.938; break;
                 default: perLaneGBs = (gen >= 5 ? 3.938 : 0.985); break;
             }
-            double raw = perLaneGBs * lanes;
-            return Math.Round(raw, 2);
+            return Math.Round(perLaneGBs * lanes, 2);
         }
 
         /// <summary>
@@ -307,8 +306,7 @@ namespace ZentaTo
                         object val = key.GetValue("DisableDeleteNotify");
                         if (val != null)
                         {
-                            int v = Convert.ToInt32(val);
-                            return v == 0;
+                            return Convert.ToInt32(val) == 0;
                         }
                     }
                 }
@@ -340,7 +338,7 @@ namespace ZentaTo
                 bool isAdmin = !h.IsInvalid;
                 if (h.IsInvalid)
                 {
-                    h = CreateFile(physPath, FILE_FLAG_WRITE_THROUGH, 3u, IntPtr.Zero, 3u, 0u, IntPtr.Zero);
+                    h = CreateFile(physPath, GENERIC_READ, 3u, IntPtr.Zero, 3u, 0u, IntPtr.Zero);
                 }
 
                 // The handle from whichever open attempt ran last is disposed here, whether or not
@@ -422,10 +420,10 @@ namespace ZentaTo
                 // were written.
                 if (ok && ret >= 24)
                 {
-                    int bps = Marshal.ReadInt32(outBuf, 16);
-                    int disAlign = Marshal.ReadInt32(outBuf, 20);
-                    if (bps >= 512) ex.LogicalSectorBytes = bps;
-                    if (disAlign >= 512) ex.PhysicalSectorBytes = disAlign;
+                    int logicalBps = Marshal.ReadInt32(outBuf, 16);
+                    int physicalBps = Marshal.ReadInt32(outBuf, 20);
+                    if (logicalBps >= 512) ex.LogicalSectorBytes = logicalBps;
+                    if (physicalBps >= 512) ex.PhysicalSectorBytes = physicalBps;
                 }
             }
             catch { }
@@ -449,8 +447,8 @@ namespace ZentaTo
                 bool ok = DeviceIoControl(h, IOCTL_DISK_GET_CACHE_INFORMATION, IntPtr.Zero, 0, outBuf, 32, out ret, IntPtr.Zero);
                 if (ok && ret >= 12)
                 {
-                    byte readCacheEn = Marshal.ReadByte(outBuf, 2);
-                    ex.WriteCacheEnabled = (readCacheEn != 0);
+                    byte writeCacheEn = Marshal.ReadByte(outBuf, 2);
+                    ex.WriteCacheEnabled = (writeCacheEn != 0);
                 }
             }
             catch { }
@@ -615,6 +613,7 @@ namespace ZentaTo
         private const uint SMART_RCV_DRIVE_DATA = 0x0007C088;
         private const uint FILE_FLAG_NO_BUFFERING = 0x20000000;
         private const uint FILE_FLAG_WRITE_THROUGH = 0x80000000;
+        private const uint GENERIC_READ = 0x80000000;
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         private static extern SafeFileHandle CreateFile(string lpFileName, uint dwDesiredAccess, uint dwShareMode, IntPtr lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
@@ -645,7 +644,7 @@ namespace ZentaTo
             string root = d + @":\";
 
             var result = new DiskBenchResult { DriveLetter = d + ":" };
-            if (!System.IO.Directory.Exists(root))
+            if (!Directory.Exists(root))
             {
                 result.Ok = false;
                 result.Message = "Ổ đĩa " + d + ": không tồn tại hoặc chưa gắn ký tự phân vùng.";
@@ -662,29 +661,29 @@ namespace ZentaTo
                 return result;
             }
 
-            string testDir = System.IO.Path.Combine(root, "ZentaTo_TempBench");
+            string testDir = Path.Combine(root, "ZentaTo_TempBench");
             try
             {
-                System.IO.Directory.CreateDirectory(testDir);
+                Directory.CreateDirectory(testDir);
             }
             catch
             {
                 // When the folder cannot be created at the drive root, the user temp folder is
                 // used, but only if it lies on the same drive; otherwise the test stops with a
                 // message.
-                testDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ZentaTo_TempBench");
+                testDir = Path.Combine(Path.GetTempPath(), "ZentaTo_TempBench");
                 if (!testDir.StartsWith(d + ":", StringComparison.OrdinalIgnoreCase))
                 {
                     result.Ok = false;
                     result.Message = "Cần chạy quyền Admin để ghi tệp đo tốc độ trực tiếp lên ổ " + d + ":";
                     return result;
                 }
-                System.IO.Directory.CreateDirectory(testDir);
+                Directory.CreateDirectory(testDir);
             }
 
             // A new GUID per run keeps the file name unique, so a leftover file from another run
             // is never overwritten or deleted here.
-            string testFile = System.IO.Path.Combine(testDir, "bench_" + Guid.NewGuid().ToString("N") + ".tmp");
+            string testFile = Path.Combine(testDir, "bench_" + Guid.NewGuid().ToString("N") + ".tmp");
             // Unbuffered I/O needs a sector-aligned buffer. The extra 4096 bytes let the address
             // be rounded up to the next 4096 boundary while still leaving 4 MiB. For example, a
             // raw address of 0x1234 becomes 0x2000.
@@ -715,7 +714,7 @@ namespace ZentaTo
                 // Opens the file for read and write with no sharing, creating it fresh, with the
                 // write-through and no-buffering flags so the timings reflect the device rather
                 // than the cache.
-                using (SafeFileHandle handleW = CreateFile(testFile, 0xC0000000u, 0u, IntPtr.Zero, 2u, 0x80000000u | 0x20000000u, IntPtr.Zero))
+                using (SafeFileHandle handleW = CreateFile(testFile, 0xC0000000u, 0u, IntPtr.Zero, 2u, FILE_FLAG_WRITE_THROUGH | FILE_FLAG_NO_BUFFERING, IntPtr.Zero))
                 {
                     if (handleW.IsInvalid)
                     {
@@ -777,7 +776,7 @@ namespace ZentaTo
                 // A fresh handle starts at offset 0, so the sequential reads cover the data just
                 // written. When this open fails, the read results stay 0 and the run is still
                 // reported as successful.
-                using (SafeFileHandle handleR = CreateFile(testFile, FILE_FLAG_WRITE_THROUGH, 1u, IntPtr.Zero, 3u, 0x20000000u, IntPtr.Zero))
+                using (SafeFileHandle handleR = CreateFile(testFile, GENERIC_READ, 1u, IntPtr.Zero, 3u, FILE_FLAG_NO_BUFFERING, IntPtr.Zero))
                 {
                     if (!handleR.IsInvalid)
                     {
@@ -838,15 +837,15 @@ namespace ZentaTo
                 Marshal.FreeHGlobal(allocPtr);
                 try
                 {
-                    if (System.IO.File.Exists(testFile)) System.IO.File.Delete(testFile);
+                    if (File.Exists(testFile)) File.Delete(testFile);
                 }
                 catch { }
                 try
                 {
                     // The folder is removed only when empty, so other contents left in it are
                     // kept.
-                    if (System.IO.Directory.Exists(testDir) && System.IO.Directory.GetFileSystemEntries(testDir).Length == 0)
-                        System.IO.Directory.Delete(testDir);
+                    if (Directory.Exists(testDir) && Directory.GetFileSystemEntries(testDir).Length == 0)
+                        Directory.Delete(testDir);
                 }
                 catch { }
             }
