@@ -319,18 +319,18 @@ namespace ZentaTo
                             // cores are mixed, the single-thread ones count as efficiency cores. A
                             // CPU whose cores all have the same thread count sets neither flag and
                             // gets plain C labels.
-                            bool hasMultiThread = cores.Any(c => c.Item3 > 1) && cores.Any(c => c.Item3 == 1);
+                            bool hasMixedThreadCounts = cores.Any(c => c.Item3 > 1) && cores.Any(c => c.Item3 == 1);
 
                             // pIdx and eIdx number P and E cores separately for hybrid labels;
-                            // pCoreIdx numbers every core for the plain labels.
-                            int pIdx = 0, eIdx = 0, pCoreIdx = 0;
+                            // coreIdx numbers every core for the plain labels.
+                            int pIdx = 0, eIdx = 0, coreIdx = 0;
                             foreach (var c in cores)
                             {
                                 bool isEffClass = false;
                                 if (hasClasses) isEffClass = (c.Item2 == 0);
-                                else if (hasMultiThread) isEffClass = (c.Item3 == 1);
+                                else if (hasMixedThreadCounts) isEffClass = (c.Item3 == 1);
 
-                                if (hasClasses || hasMultiThread)
+                                if (hasClasses || hasMixedThreadCounts)
                                 {
                                     if (isEffClass) eCores++; else pCores++;
                                 }
@@ -343,7 +343,7 @@ namespace ZentaTo
                                     if ((c.Item1 & ((ulong)1 << i)) != 0)
                                     {
                                         isEffThread[i] = isEffClass;
-                                        if (hasClasses || hasMultiThread)
+                                        if (hasClasses || hasMixedThreadCounts)
                                         {
                                             // Hybrid example: a class-1 core with mask 0b11 gives
                                             // P1·T0 and P1·T1, and a following class-0 core with
@@ -357,7 +357,7 @@ namespace ZentaTo
                                             // gives C1·T0 and C1·T1 and the second C2·T0 and
                                             // C2·T1, with T counting within the core;
                                             // single-thread cores get just C1, C2 and so on.
-                                            threadLabels[i] = "C" + (pCoreIdx + 1) + (c.Item3 > 1 ? "·T" + tIdx : "");
+                                            threadLabels[i] = "C" + (coreIdx + 1) + (c.Item3 > 1 ? "·T" + tIdx : "");
                                         }
                                         tIdx++;
                                     }
@@ -365,7 +365,7 @@ namespace ZentaTo
                                 // Advanced once per core, after all its bits, so every thread of a
                                 // core shares one core number.
                                 if (isEffClass) eIdx++; else pIdx++;
-                                pCoreIdx++;
+                                coreIdx++;
                             }
                         }
                     }
@@ -946,7 +946,7 @@ namespace ZentaTo
                         ulong nvmeSpare = 100, nvmeSpareThr = 10, nvmeMediaErr = 0;
                         ulong nvmeWarnTempTime = 0, nvmeTempTrans = 0, nvmeThermThrottleTime = 0;
                         // Row number for NVMe entries, which have no attribute IDs of their own.
-                        int phyCounter = 1;
+                        int rowNumber = 1;
 
                         if (st.Smart != null && st.Smart.SmartAttributes != null)
                         {
@@ -954,16 +954,15 @@ namespace ZentaTo
                             {
                                 // Bỏ qua cảm biến nhiệt phụ NVMe không có giá trị RAW
                                 string attrName = (attr.Info?.Name ?? "");
-                                var sAttr = attr.Attribute;
-                                ulong rawULong = sAttr.RawValueULong;
+                                ulong rawULong = attr.Attribute.RawValueULong;
                                 // Zero-valued NVMe temperature sensors are skipped before the row
                                 // number advances, so numbering stays gapless.
                                 if (nvme && rawULong == 0 && attrName.StartsWith("Temperature Sensor", StringComparison.OrdinalIgnoreCase)) continue;
 
                                 // NVMe rows get sequential hex numbers 01, 02 and so on; SATA rows
                                 // show their attribute ID in hex, so 194 shows as C2.
-                                string pId = nvme ? phyCounter.ToString("X2") : attr.Attribute.ID.ToString("X2");
-                                phyCounter++;
+                                string pId = nvme ? rowNumber.ToString("X2") : attr.Attribute.ID.ToString("X2");
+                                rowNumber++;
                                 
                                 // Dịch tên thuộc tính SMART
                                 string localName = TranslateSmartName(attr.Attribute.ID, attrName, nvme);
@@ -1090,7 +1089,7 @@ namespace ZentaTo
                             if (reallocated > 0) score -= Math.Min(45.0, 8.0 + Math.Log(reallocated + 1, 2) * 6.0);
                             if (uncorrectables > 0) score -= Math.Min(50.0, 14.0 + Math.Log(uncorrectables + 1, 2) * 8.0);
                             if (offlineUncorr > 0) score -= Math.Min(55.0, 18.0 + Math.Log(offlineUncorr + 1, 2) * 8.0);
-                            if (pending > 0 && reallocated == 0) score -= Math.Min(15.0, (double)pending * 2.0);
+                            if (pending > 0 && reallocated == 0) score -= Math.Min(15.0, pending * 2.0);
                             if (score >= 99.0 && !ssd && hoursSmart > 40000) score = 95.0;
                             // Rounded and kept within 1–100.
                             health = Math.Max(1, Math.Min(100, (int)Math.Round(score)));
@@ -1105,8 +1104,7 @@ namespace ZentaTo
                         // 1. Băng thông giao tiếp (PCIe Lane / SATA Rev)
                         if (nvme && extras.Pcie.Found)
                         {
-                            string pcieDetail = extras.Pcie.FormattedCurrent + " | Tối đa " + extras.Pcie.FormattedMax + " (" + extras.Pcie.TheoreticalMaxGBs.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " GB/s)";
-                            iface = pcieDetail;
+                            iface = extras.Pcie.FormattedCurrent + " | Tối đa " + extras.Pcie.FormattedMax + " (" + extras.Pcie.TheoreticalMaxGBs.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " GB/s)";
                             // A narrow link takes precedence: a drive running x2 of x4 loses 18
                             // and skips the generation check. With full width, running below the
                             // maximum generation loses 12.
@@ -1129,11 +1127,11 @@ namespace ZentaTo
                         {
                             // SATA and other buses use the ATA transfer mode text;
                             // FormatBusAndMode turns it into the interface label.
-                            string at = st.ATAInfo != null ? (st.ATAInfo.TransferMode).ToString() : "";
-                            iface = FormatBusAndMode(st.BusType.ToString(), at);
+                            string transferMode = st.ATAInfo != null ? st.ATAInfo.TransferMode.ToString() : "";
+                            iface = FormatBusAndMode(st.BusType.ToString(), transferMode);
                             // Only SSDs are penalized for a SATA II link, matched by the Sata300
                             // mode name.
-                            if (ssd && at.IndexOf("Sata300", StringComparison.OrdinalIgnoreCase) >= 0)
+                            if (ssd && transferMode.IndexOf("Sata300", StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 perf -= 20.0;
                                 perfReasons.Add("⚠ Nghẽn cổng SATA II (3.0 Gb/s): SSD bị giới hạn ~270 MB/s thay vì 550 MB/s của SATA III (-20%)");
@@ -1262,7 +1260,7 @@ namespace ZentaTo
                         }
 
                         // ===================== DỰ ĐOÁN & DỮ LIỆU BỔ SUNG =====================
-                        double daysPoweredOn = Math.Round((double)hoursSmart / 24.0, 1);
+                        double daysPoweredOn = Math.Round(hoursSmart / 24.0, 1);
                         // Example: 10 TB written over 200 days gives 10240 / 200 = 51.2 GB per
                         // day. It stays 0 below half a day or with no write figure.
                         double dailyWriteGb = writtenTb > 0 && daysPoweredOn >= 0.5 ? Math.Round((writtenTb * 1024.0) / Math.Max(1.0, daysPoweredOn), 1) : 0.0;
@@ -1285,8 +1283,8 @@ namespace ZentaTo
                                 // health 90 gives 20 days per percent and 1800 days left, about
                                 // 4.9 years. Under one year the result is shown in months, at
                                 // least 1.
-                                double secsPerPct = daysPoweredOn / usedPct;
-                                double remainDays = health * secsPerPct;
+                                double daysPerPct = daysPoweredOn / usedPct;
+                                double remainDays = health * daysPerPct;
                                 double remainYears = remainDays / 365.0;
                                 if (remainYears >= 8.0)
                                     lifeEstStr = "> 8 năm (Theo mức ghi hiện tại)";
@@ -1345,14 +1343,14 @@ namespace ZentaTo
                 // entries.
                 using (var s = new ManagementObjectSearcher("SELECT Index, Model, InterfaceType, MediaType, Size, SerialNumber, FirmwareRevision, Status FROM Win32_DiskDrive"))
                 {
-                    int idx2 = 0;
+                    int idx = 0;
                     foreach (ManagementObject o in s.Get())
                     {
                         double gb = Math.Round(LowLevelHardware.ToULong(o["Size"]) / (1024.0 * 1024 * 1024), 1);
                         // Health is 95 when WMI status is OK and 65 otherwise; perf 95 and temp 38
                         // are fixed values.
                         disks.Add(new Dictionary<string, object> {
-                            { "idx", idx2++ }, { "driveNum", LowLevelHardware.ToULong(o["Index"]) }, { "name", Clean(o["Model"]) }, { "kind", Clean(o["MediaType"]) },
+                            { "idx", idx++ }, { "driveNum", LowLevelHardware.ToULong(o["Index"]) }, { "name", Clean(o["Model"]) }, { "kind", Clean(o["MediaType"]) },
                             { "health", Clean(o["Status"]) == "OK" ? 95 : 65 }, { "perf", 95 }, { "temp", 38 }, { "hours", 0 }, { "days", 0 }, { "cycles", 0 },
                             { "writtenTb", 0 }, { "readTb", 0 }, { "iface", Clean(o["InterfaceType"]) }, { "cap", gb + " GB" }, { "trim", "Cần quyền Admin để đọc SMART chi tiết" },
                             { "fw", Clean(o["FirmwareRevision"]) }, { "serial", Clean(o["SerialNumber"]) }, { "letters", "" }, { "realloc", 0 }, { "smart", new List<object[]>() }
@@ -1545,7 +1543,7 @@ namespace ZentaTo
                 if (clean == "Power On Hours")
                 {
                     // Hours are also shown as days with one decimal: 4,800 hours gives 200,0 ngày.
-                    return raw.ToString("N0", vi) + " giờ (" + ((double)raw / 24.0).ToString("F1", vi) + " ngày)";
+                    return raw.ToString("N0", vi) + " giờ (" + (raw / 24.0).ToString("F1", vi) + " ngày)";
                 }
                 if (clean == "Power Cycles" || clean == "Unsafe Shutdowns" || clean.EndsWith("Transition Count", StringComparison.OrdinalIgnoreCase))
                 {
@@ -1557,14 +1555,12 @@ namespace ZentaTo
             // SATA temperature is the low byte of the raw value; higher bytes are ignored.
             if (id == 0xC2 || id == 0xBE)
             {
-                ulong t = raw & 0xFF;
-                return t + " °C";
+                return (raw & 0xFF) + " °C";
             }
             if (id == 0x09 || id == 0xF0)
             {
                 // Power-on and head-flying hours use the low 24 bits.
-                ulong h = raw & 0xFFFFFF;
-                return h.ToString("N0", vi) + " giờ";
+                return (raw & 0xFFFFFF).ToString("N0", vi) + " giờ";
             }
             if (id == 0xF1 || id == 0xF2)
             {
@@ -1675,7 +1671,7 @@ namespace ZentaTo
                     double perfPct = 100.0;
                     double loadPct = 0.0;
                     try { perfPct = _threadPerfCounters[i].NextValue(); } catch { }
-                    try { if (i < _threadLoadCounters.Count) loadPct = Math.Min(100.0, (double)Math.Max(0f, _threadLoadCounters[i].NextValue())); } catch { }
+                    try { if (i < _threadLoadCounters.Count) loadPct = Math.Min(100.0, Math.Max(0f, _threadLoadCounters[i].NextValue())); } catch { }
 
                     // Example: base 2500 MHz at 140% performance gives 3.5 GHz.
                     double mhz = Math.Round(_cpuBaseMhz * (perfPct / 100.0) / 1000.0, 2);
@@ -1690,8 +1686,7 @@ namespace ZentaTo
                 // total load, so the lists always match the thread metadata.
                 while (coreClocks.Count < _logicalCount)
                 {
-                    double ghz = Math.Round(_cpuBaseMhz / 1000.0, 2);
-                    coreClocks.Add(ghz);
+                    coreClocks.Add(Math.Round(_cpuBaseMhz / 1000.0, 2));
                     coreLoads.Add(Math.Round(totalUtility, 0));
                 }
                 // The average covers only real counters; with none it is the base clock.
@@ -1820,7 +1815,7 @@ namespace ZentaTo
                                 }
                                 else if (s.SensorType == SensorType.Voltage && v > 0.1f && v < 3.0f && gpuVolt == 0)
                                 {
-                                    gpuVolt = Math.Round((double)v, 3);
+                                    gpuVolt = Math.Round(v, 3);
                                 }
                             }
                         }
@@ -1903,10 +1898,10 @@ namespace ZentaTo
                 {
                     // Last fallback: the ACPI thermal zone. Readings outside 15–115 °C or within
                     // 0.3 of 27.85 are rejected, leaving the CPU temperature unknown.
-                    double at = ReadAcpiThermalCelsius();
-                    if (at > 15 && at < 115 && Math.Abs(at - 27.85) > 0.3)
+                    double acpiTemp = ReadAcpiThermalCelsius();
+                    if (acpiTemp > 15 && acpiTemp < 115 && Math.Abs(acpiTemp - 27.85) > 0.3)
                     {
-                        cpuTemp = at;
+                        cpuTemp = acpiTemp;
                         hasRealTemp = true;
                     }
                 }
@@ -1924,9 +1919,9 @@ namespace ZentaTo
                 }
 
                 // Công suất pin; nếu không có pin thì ước tính từ CPU + GPU
-                var batT = LowLevelHardware.ReadBattery();
+                var bat = LowLevelHardware.ReadBattery();
                 // Uses the battery rate when above 0.2 W; otherwise CPU plus GPU power plus 12 W.
-                double batP = batT.HasBattery && batT.RateWatts > 0.2 ? batT.RateWatts : Math.Round(cpuPower + gpuPower + 12.0, 1);
+                double batW = bat.HasBattery && bat.RateWatts > 0.2 ? bat.RateWatts : Math.Round(cpuPower + gpuPower + 12.0, 1);
 
                 // True when any board rail was read, so the three rail values are meaningful only
                 // when this is set.
@@ -1951,8 +1946,7 @@ namespace ZentaTo
                 CurrentGpuPowerW = Math.Round(gpuPower, 1);
 
                 // Same uptime format as the static specs, recomputed every second.
-                long tick = (long)GetTickCount64Native();
-                TimeSpan up = TimeSpan.FromMilliseconds(tick);
+                TimeSpan up = TimeSpan.FromMilliseconds(GetTickCount64Native());
                 string uptimeStr = (up.Days > 0 ? up.Days + " ngày " : "") + up.Hours.ToString("00") + " giờ " + up.Minutes.ToString("00") + " phút";
 
                 // When no live sensor gave a disk temperature, the highest SMART temperature from
@@ -1964,8 +1958,8 @@ namespace ZentaTo
                     { "ramUsed", CurrentRamUsedGb }, { "ramTotal", TotalRamGb },
                     { "gpuLoad", CurrentGpuLoad }, { "gpuTemp", CurrentGpuTemp }, { "gpuHotSpot", Math.Round(gpuHotSpot, 1) }, { "gpuClock", CurrentGpuClockMhz }, { "gpuMemClock", Math.Round(gpuMemClk, 0) }, { "gpuPower", CurrentGpuPowerW }, { "vramUsed", vramUsed },
                     { "fan1", Math.Round(fan1, 0) }, { "fan2", Math.Round(fan2, 0) }, { "diskTemp", diskTemp > 0 ? diskTemp : smartDiskTemp }, { "diskTemps", diskTemps },
-                    { "batW", batP }, { "v12", v12 }, { "v5", v5 }, { "v33", v33 }, { "vcore", vcore }, { "gpuVolt", gpuVolt }, { "hasPsuVoltages", hasPsuVoltages }, { "estFullLoadW", estFullLoadW }, { "psuRecW", psuRecW },
-                    { "battery", BuildBatteryDict(batT) },
+                    { "batW", batW }, { "v12", v12 }, { "v5", v5 }, { "v33", v33 }, { "vcore", vcore }, { "gpuVolt", gpuVolt }, { "hasPsuVoltages", hasPsuVoltages }, { "estFullLoadW", estFullLoadW }, { "psuRecW", psuRecW },
+                    { "battery", BuildBatteryDict(bat) },
                     { "cores", coreClocks }, { "coreLoads", coreLoads }, { "uptime", uptimeStr }
                 };
 
@@ -2184,10 +2178,10 @@ namespace ZentaTo
                 using (ManagementObjectSearcher s = new ManagementObjectSearcher("SELECT LicenseStatus, Name FROM SoftwareLicensingProduct WHERE PartialProductKey IS NOT NULL"))
                     foreach (ManagementObject o in s.Get())
                     {
-                        string an = Convert.ToString(o["Name"] ?? "");
+                        string name = Convert.ToString(o["Name"] ?? "");
                         // Activated only when a product whose name contains Windows has
                         // LicenseStatus 1; anything else falls through to the manual-check text.
-                        if (an.IndexOf("Windows", StringComparison.OrdinalIgnoreCase) >= 0 && Convert.ToInt32(o["LicenseStatus"]) == 1) return "Đã kích hoạt bản quyền";
+                        if (name.IndexOf("Windows", StringComparison.OrdinalIgnoreCase) >= 0 && Convert.ToInt32(o["LicenseStatus"]) == 1) return "Đã kích hoạt bản quyền";
                     }
             }
             catch { }
