@@ -499,8 +499,8 @@ namespace ZentaTo
             if (app.IsZipPortable && !string.IsNullOrEmpty(app.ZipExeName))
             {
                 string portablePath = Path.Combine("C:\\Program Files\\ZentaToApps", app.Id, app.ZipExeName);
-                string portablePath86 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZentaToApps", app.Id, app.ZipExeName);
-                if (File.Exists(portablePath) || File.Exists(portablePath86)) return true;
+                string userPortablePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZentaToApps", app.Id, app.ZipExeName);
+                if (File.Exists(portablePath) || File.Exists(userPortablePath)) return true;
                 if (app.Id == "unikey" && (Directory.Exists("C:\\Program Files\\UniKey") || File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "UniKey.lnk")))) return true;
                 if (app.Id == "evkey" && (Directory.Exists("C:\\Program Files\\EVKey") || File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "EVKey.lnk")))) return true;
             }

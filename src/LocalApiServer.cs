@@ -230,8 +230,8 @@ namespace ZentaTo
                 }
                 if (path.StartsWith("/api/hwtest/"))
                 {
-                    string legacy = path.Substring("/api/hwtest/".Length);
-                    return _tools.QueryHardwareTest(legacy);
+                    string testName = path.Substring("/api/hwtest/".Length);
+                    return _tools.QueryHardwareTest(testName);
                 }
                 if (path == "/api/tray/minimize")
                 {
@@ -315,20 +315,20 @@ namespace ZentaTo
         private static bool ReadHttpRequest(NetworkStream ns, out string method, out string path, out string body, out string host, out string origin)
         {
             method = ""; path = ""; body = ""; host = ""; origin = "";
-            var ms = new System.Collections.Generic.List<byte>(2048);
+            var headBytes = new List<byte>(2048);
             int state = 0;
-            while (ms.Count < 32 * 1024)
+            while (headBytes.Count < 32 * 1024)
             {
                 int b = ns.ReadByte();
                 if (b < 0) { return false; }
-                ms.Add((byte)b);
+                headBytes.Add((byte)b);
                 if ((state == 0 || state == 2) && b == 13) { state++; }
                 else if ((state == 1 || state == 3) && b == 10) { state++; }
                 else { state = (b == 13) ? 1 : 0; }
                 if (state == 4) { break; }
             }
 
-            string headAll = Encoding.ASCII.GetString(ms.ToArray());
+            string headAll = Encoding.ASCII.GetString(headBytes.ToArray());
             string[] lines = headAll.Split(new string[] { "\r\n" }, StringSplitOptions.None);
             if (lines.Length == 0) { return false; }
             string[] reqLine = lines[0].Split(' ');

@@ -40,8 +40,8 @@ namespace ZentaTo
         /// </summary>
         private TaskbarMonitorForm _miniBar;
         /// <summary>
-        /// Set only by the tray exit item; when true, FormClosing skips the three-way prompt and
-        /// goes straight to tearing down the widget and tray icon.
+        /// Set by the tray exit item and by the elevate callback; when true, FormClosing skips the
+        /// three-way prompt and goes straight to tearing down the widget and tray icon.
         /// </summary>
         private bool _forceExit = false;
 
@@ -156,7 +156,7 @@ namespace ZentaTo
                             // form is owned by this window, and return skips the browser fallback.
                             // If the call throws or returns empty, control drops to the external
                             // browser step.
-                            string webViewVer = Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString(null, null);
+                            string webViewVer = CoreWebView2Environment.GetAvailableBrowserVersionString(null, null);
                             if (!string.IsNullOrEmpty(webViewVer))
                             {
                                 var portalForm = new WarrantyBrowserForm(targetUrl, title, serial);
@@ -488,7 +488,7 @@ namespace ZentaTo
             {
                 // The call returns empty or throws when no runtime is installed; both lead to the
                 // fallback branch.
-                webViewVersion = Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString(null, null);
+                webViewVersion = CoreWebView2Environment.GetAvailableBrowserVersionString(null, null);
             }
             catch { }
 
