@@ -2246,11 +2246,12 @@ namespace ZentaTo
 
         public void Dispose()
         {
-            // The timer is disposed first so no new polls start, then the sensor library and every
-            // counter are released, each in its own try so one failure does not stop the rest.
+            // The timer is disposed first so no new polls start, then the sensor library (once a
+            // poll still walking it lets go, as in ReinitSensors) and every counter are released,
+            // each in its own try so one failure does not stop the rest.
             _disposed = true;
             try { if (_pollTimer != null) _pollTimer.Dispose(); } catch { }
-            try { if (_computer != null) _computer.Close(); } catch { }
+            try { Computer comp = _computer; if (comp != null) lock (comp) comp.Close(); } catch { }
             foreach (PerformanceCounter pc in _threadPerfCounters) { try { pc.Dispose(); } catch { } }
             foreach (PerformanceCounter tc in _threadLoadCounters) { try { tc.Dispose(); } catch { } }
             try { if (_totalCpuUtility != null) _totalCpuUtility.Dispose(); } catch { }
